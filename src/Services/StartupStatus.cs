@@ -1,0 +1,14 @@
+namespace Lorsalio.Services
+{
+    /// <summary>
+    /// Start-with-Windows setting states.
+    /// </summary>
+    public enum StartupStatus
+    {
+        Enabled,
+        Disabled,
+        DisabledByUser,
+        DisabledByPolicy,
+        Unavailable
+    }
+}
