@@ -1081,7 +1081,7 @@ public partial class MainWindow : Window
         CountryButton.IsEnabled = false;
         try
         {
-            var countries = await _directory.GetCountryCodesAsync();
+            var countries = await _directory.GetCountryCodesAsync(CancellationToken.None);
             if (countries.Count == 0)
             {
                 SetDirectoryStatus(Loc.T("NoCountries"), busy: false, retry: LoadCountries);
