@@ -262,7 +262,7 @@ namespace Lorsalio.Core
             }
         }
 
-        private static Task<HttpResponseMessage> SendAsync(HttpClient http, HttpRequestMessage request, CancellationToken ct)
+        internal static Task<HttpResponseMessage> SendAsync(HttpClient http, HttpRequestMessage request, CancellationToken ct)
         {
             // Closes the connection after the probe so an open stream is not left pooled and
             // downloading.
@@ -460,7 +460,7 @@ namespace Lorsalio.Core
             return string.IsNullOrWhiteSpace(s) ? null : s.Trim();
         }
 
-        private static string FirstHeader(HttpResponseMessage resp, string name)
+        internal static string FirstHeader(HttpResponseMessage resp, string name)
         {
             return resp.Headers.TryGetValues(name, out var values) || resp.Content.Headers.TryGetValues(name, out values)
                 ? values.FirstOrDefault()
