@@ -102,6 +102,8 @@ public partial class App : Application
         if (firstStart)
         {
             _tray.ShowBalloonTip(10000, Loc.T("TrayTipTitle"), Loc.T("TrayTip"), Forms.ToolTipIcon.Info);
+            // Written now, so the tip belongs to the very first start only.
+            SaveSoon();
         }
 
         if (Updates != null)
@@ -127,7 +129,8 @@ public partial class App : Application
             menu.Items.Add(new Forms.ToolStripMenuItem(Loc.T("Favorites")) { Enabled = false });
             foreach (var station in favorites)
             {
-                menu.Items.Add(station.Name, null, (_, _) => _window.PlayStation(station));
+                // An ampersand in a station name would otherwise read as an access key.
+                menu.Items.Add((station.Name ?? "").Replace("&", "&&"), null, (_, _) => _window.PlayStation(station));
             }
         }
         menu.Items.Add(new Forms.ToolStripSeparator());
