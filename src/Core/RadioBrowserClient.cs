@@ -107,7 +107,7 @@ namespace Lorsalio.Core
                         // Each mirror gets 12 seconds of its own, so one hung server cannot use up
                         // the caller's whole wait.
                         linked.CancelAfter(TimeSpan.FromSeconds(12));
-                        using (var resp = await _http.GetAsync(url, HttpCompletionOption.ResponseHeadersRead, linked.Token).ConfigureAwait(false))
+                        using (var resp = await _http.GetAsync(url, HttpCompletionOption.ResponseContentRead, linked.Token).ConfigureAwait(false))
                         {
                             resp.EnsureSuccessStatusCode();
                             using (var stream = await resp.Content.ReadAsStreamAsync().ConfigureAwait(false))
@@ -157,7 +157,7 @@ namespace Lorsalio.Core
                     using (var linked = CancellationTokenSource.CreateLinkedTokenSource(ct))
                     {
                         linked.CancelAfter(TimeSpan.FromSeconds(8));
-                        using (var resp = await _http.GetAsync(url, HttpCompletionOption.ResponseHeadersRead, linked.Token).ConfigureAwait(false))
+                        using (var resp = await _http.GetAsync(url, HttpCompletionOption.ResponseContentRead, linked.Token).ConfigureAwait(false))
                         {
                             resp.EnsureSuccessStatusCode();
                             using (var stream = await resp.Content.ReadAsStreamAsync().ConfigureAwait(false))

@@ -258,7 +258,7 @@ namespace Lorsalio.Core
             }
             catch (HttpRequestException)
             {
-                return ProbeResult.Of(LinkKind.Stream, url, name);
+                return ProbeResult.Of(LinkKind.Unreachable, url, name);
             }
         }
 

@@ -72,6 +72,10 @@ namespace Lorsalio.Tests
             Assert.Equal((LinkKind.Stream, server.At("live"), "Test FM"), (stream.Kind, stream.Url, stream.SuggestedName));
             Assert.Equal(LinkKind.Webpage, (await Probe(http, server, "page")).Kind);
             Assert.Equal(LinkKind.Unreachable, (await Probe(http, server, "missing")).Kind);
+
+            var closed = new LocalServer(Serve);
+            closed.Dispose();
+            Assert.Equal(LinkKind.Unreachable, (await Probe(http, closed, "live")).Kind);
         }
 
         [Fact]
