@@ -1392,8 +1392,7 @@ public partial class MainWindow : Window
                          UpdateService.WindowsDescription();
         // A mailto with a body can fail when no mail handler is registered; the support page is
         // then opened instead.
-        if (!OpenUrl("mailto:support@lorsalio.example?subject=Lorsalio%20for%20Windows&body=" +
-                     Uri.EscapeDataString(context)))
+        if (!OpenUrl(SupportMail + "&body=" + Uri.EscapeDataString(context)))
         {
             OpenUrl(SupportPage);
         }
